@@ -717,7 +717,7 @@ namespace Kingdee.BOS.Mobile.App.Core
                 SqlParam nameParam = new SqlParam("@FTSUNAME", KDDbType.String, keyWords);
                 sqlParams.Add(nameParam);
 
-                UserManager.UserOptionConfig userOptionConfig = ServiceHelper.GetService<IUserXunTongService>().GetUserOperationConfig(context);
+                var userOptionConfig = ServiceHelper.GetService<IUserXunTongService>().GetUserOperationConfig(context);
                 var UserPhoneEncrypt = userOptionConfig.UserPhoneEncry;
                 if (UserPhoneEncrypt)
                 {
