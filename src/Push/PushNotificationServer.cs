@@ -142,15 +142,15 @@ namespace Kingdee.BOS.Mobile.App.Core.Push
                         {"token", token},
                         {"msgJson", msgJson}
                     });
-                // The response is checked in a continuation, and the client is disposed when the
-                // using block ends.
+                // The response is checked in a continuation, which is waited for before the client
+                // is disposed when the using block ends.
                 using (var request = client.PostAsync(url, content))
                 {
                     request.ContinueWith(requestTask =>
                     {
                         HttpResponseMessage response = requestTask.Result;
                         response.EnsureSuccessStatusCode();
-                    });
+                    }).Wait();
                 }
             }
         }
