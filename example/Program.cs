@@ -15,6 +15,7 @@ namespace Example
 
             WorkflowJobs.Run(ctx);
             MessageJobs.Run(ctx);
+            PushJobs.Run(ctx);
         }
 
         internal static void Print(string title, object value)
