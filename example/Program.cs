@@ -16,6 +16,7 @@ namespace Example
             WorkflowJobs.Run(ctx);
             MessageJobs.Run(ctx);
             PushJobs.Run(ctx);
+            ContactJobs.Run(ctx);
         }
 
         internal static void Print(string title, object value)
