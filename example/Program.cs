@@ -17,6 +17,7 @@ namespace Example
             MessageJobs.Run(ctx);
             PushJobs.Run(ctx);
             ContactJobs.Run(ctx);
+            CheckJobs.Run(ctx);
         }
 
         internal static void Print(string title, object value)
