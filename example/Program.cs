@@ -14,6 +14,7 @@ namespace Example
             var ctx = new Context { DBId = "demo", UserId = 100001 };
 
             WorkflowJobs.Run(ctx);
+            ConsoleJobs.Run(ctx);
         }
 
         internal static void Print(string title, object value)
