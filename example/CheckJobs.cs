@@ -29,8 +29,8 @@ namespace Example
             config["FEID"] = Convert.ToString(config["FEID"]) == "" ? "10109" : config["FEID"];
             config["FCloudServiceHost"] = config["FCloudServiceHost"] ?? "http://localhost/k3cloud/";
             Configure(ctx, config, true, "application/json", "https://kingdee.yunzhijia.com/pubacc/pubsend");
-            DBUtils.Execute(ctx, "INSERT INTO T_SEC_USER (FUSERID, FNAME, FPHONE) VALUES (100101, 'Carol', '13800000001')");
-            DBUtils.Execute(ctx, "INSERT INTO T_SEC_XTuserMap (FPHONE) VALUES ('13800000001')");
+            DBUtils.Execute(ctx, "INSERT INTO T_SEC_USER (FUSERID, FNAME, FPHONE) VALUES (100101, 'Dave', '13800000101')");
+            DBUtils.Execute(ctx, "INSERT INTO T_SEC_XTuserMap (FPHONE) VALUES ('13800000101')");
             DBUtils.Execute(ctx, "INSERT INTO T_BAS_MobileFormConfig (FBILLTYPE, FFORMID, FISUSEMOBILE) VALUES ('PUR_PurchaseOrder', 'BAS_MobileFormConfig', '1')");
             DBUtils.Execute(ctx, "INSERT INTO T_BAS_PUBLICACCOUNT (FID, FACCOUNTID, FACCOUNTKEY) VALUES (100, 'XT-100', 'key-100')");
             DBUtils.Execute(ctx, "INSERT INTO T_BAS_SCHEDULEINFO (FSCHEDULETYPEID, FSTATUS) VALUES ('5960ab56a84b83', 1)");
@@ -43,7 +43,7 @@ namespace Example
             AppDomain.CurrentDomain.SetData(".appPath", dir);
             HttpContext.Current = new HttpContext(new SimpleWorkerRequest("/", dir, "", "", new StringWriter()));
 
-            Check(ctx, "13800000001", "PUR_PurchaseOrder");
+            Check(ctx, "13800000101", "PUR_PurchaseOrder");
             // A config that fails content type, server URL and push switch, for a number and a bill type nothing is set up for.
             Configure(ctx, config, false, "text/plain", "http://localhost/pubsend");
             Check(ctx, "13900000009", "SAL_SaleOrder");

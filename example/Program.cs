@@ -14,9 +14,10 @@ namespace Example
             var ctx = new Context { DBId = "demo", UserId = 100001 };
 
             WorkflowJobs.Run(ctx);
+            ConsoleJobs.Run(ctx);
+            ContactJobs.Run(ctx);
             MessageJobs.Run(ctx);
             PushJobs.Run(ctx);
-            ContactJobs.Run(ctx);
             CheckJobs.Run(ctx);
         }
 

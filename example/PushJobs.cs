@@ -28,10 +28,8 @@ namespace Example
                 Program.Print("RegisterEnterPrice: Client row", DBUtils.ExecuteDynamicObject(ctx, "SELECT ClientIdentifier, ClientSecret, Name FROM Client"));
                 Program.Print("RegisterEnterPrice: returned FSecret", register["FSecret"]);
 
-                var exists = DBUtils.ExecuteScalar(ctx, "SELECT COUNT(1) FROM T_BAS_XUNTONGCONFIG", 0) > 0;
-                DBUtils.Execute(ctx, exists
-                    ? "UPDATE T_BAS_XUNTONGCONFIG SET FPUSHURL = @Url, FPUSHNOTIFICATION = 1, FEID = @Eid, FSECRET = @Secret"
-                    : "INSERT INTO T_BAS_XUNTONGCONFIG (FID, FPUSHURL, FPUSHNOTIFICATION, FEID, FSECRET) VALUES (1, @Url, 1, @Eid, @Secret)",
+                // The demo config row comes from ConsoleJobs.
+                DBUtils.Execute(ctx, "UPDATE T_BAS_XUNTONGCONFIG SET FPUSHURL = @Url, FPUSHNOTIFICATION = 1, FEID = @Eid, FSECRET = @Secret",
                     new SqlParam("@Url", KDDbType.String, push.Url), new SqlParam("@Eid", KDDbType.String, register["FEID"]),
                     new SqlParam("@Secret", KDDbType.String, register["FSecret"]));
 
