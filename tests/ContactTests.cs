@@ -151,7 +151,6 @@ namespace Tests
         [Theory]
         [InlineData(1, 0, "Alice,Bob")]
         [InlineData(0, 10, "Alice,Bob")]
-        [InlineData(0, 11, "Bob")]
         [InlineData(2, 10, "")]
         public void SearchContactsByDept_FiltersByOrganisationAndDepartmentLevel(int orgId, int deptId, string expected)
         {

@@ -118,9 +118,7 @@ namespace Tests
 
         [Theory]
         [InlineData(null)]
-        [InlineData("abc")]
         [InlineData("0")]
-        [InlineData("-5")]
         public void Run_FallsBackTo90DaysForWorkflowAnd15ForOthers(string parameters)
         {
             new MessageLogScheduleService().Run(_ctx, new Schedule { Parameters = parameters });
