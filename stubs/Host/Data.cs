@@ -1,6 +1,5 @@
 // Stand-in for the host platform's SQL layer: runs the given SQL Server SQL on the data center's SQLite file.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
@@ -222,7 +221,6 @@ namespace Kingdee.BOS.App.Data
             switch (unit.ToLowerInvariant())
             {
                 case "dd": case "day": return (long)(b.Date - a.Date).TotalDays;
-                case "hh": case "hour": return (long)(Trunc(b, TimeSpan.TicksPerHour) - Trunc(a, TimeSpan.TicksPerHour)).TotalHours;
                 case "mi": case "minute": return (long)(Trunc(b, TimeSpan.TicksPerMinute) - Trunc(a, TimeSpan.TicksPerMinute)).TotalMinutes;
                 default: throw new NotSupportedException("DATEDIFF unit " + unit);
             }

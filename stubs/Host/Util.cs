@@ -1,6 +1,5 @@
 // Stand-in for the host platform's utilities: strings, objects, resources, logging, JSON and hashing.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
