@@ -11,6 +11,8 @@ namespace Example
     /// <summary>Workflow statistics and the message log clean-up schedule.</summary>
     internal static class WorkflowJobs
     {
+        private static readonly string[] LogTables = { "T_MOB_WFMessageLogs", "T_MOB_WXMessageLogs", "T_MOB_DDMessageLogs", "T_MOB_OOMessageLogs" };
+
         public static void Run(Context ctx)
         {
             var now = DateTime.Now;
@@ -38,7 +40,7 @@ namespace Example
             Program.Print("GetMaxCostUsers(Last30Days, Mobile, 5)", service.GetMaxCostUsers(ctx, StatTimeType.Last30Days, StatClientType.Mobile, 5));
 
             // Message logs 1, 20 and 100 days old; the schedule keeps logs for 30 days.
-            foreach (var table in new[] { "T_MOB_WFMessageLogs", "T_MOB_WXMessageLogs", "T_MOB_DDMessageLogs", "T_MOB_OOMessageLogs" })
+            foreach (var table in LogTables)
             {
                 foreach (var days in new[] { 1, 20, 100 })
                 {
@@ -47,7 +49,7 @@ namespace Example
                 }
             }
             new MessageLogScheduleService().Run(ctx, new Schedule { Parameters = "30" });
-            foreach (var table in new[] { "T_MOB_WFMessageLogs", "T_MOB_WXMessageLogs", "T_MOB_DDMessageLogs", "T_MOB_OOMessageLogs" })
+            foreach (var table in LogTables)
             {
                 Console.WriteLine($"MessageLogScheduleService.Run(\"30\"): {table} keeps {DBUtils.ExecuteScalar(ctx, "SELECT COUNT(1) FROM " + table, 0)} of 3 rows");
             }
