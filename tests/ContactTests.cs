@@ -160,6 +160,7 @@ namespace Tests
         [Fact]
         public void GetContactsByOrgDept_TakesTheDepartmentOnlyAndSelfByDefault()
         {
+            TestHost.Sql(_ctx, "INSERT INTO T_BD_STAFF VALUES (4, 2, 11, 1, 'A', 'C')");
             Assert.Equal("Alice", Names(_service.GetContactsByOrgDept(_ctx, 1, 10)));
             Assert.Empty(_service.GetContactsByOrgDept(_ctx, 1, 10, false));
             Assert.Equal("Bob", Names(_service.GetContactsByOrgDept(_ctx, 0, 11, false)));

@@ -161,7 +161,7 @@ namespace Kingdee.BOS.Core.Metadata
         public static DynamicObject[] Select(Context ctx, DynamicObjectType type, string from, string where, List<SqlParam> parameters, string paging = "")
         {
             var form = Form(type);
-            var sql = $"SELECT t.* FROM {form.Table} t {from} {(string.IsNullOrWhiteSpace(where) ? "" : "WHERE " + where)} ORDER BY t.{form.Key} {paging}";
+            var sql = $"SELECT DISTINCT t.* FROM {form.Table} t {from} {(string.IsNullOrWhiteSpace(where) ? "" : "WHERE " + where)} ORDER BY t.{form.Key} {paging}";
             var rows = DBUtils.ExecuteDynamicObject(ctx, sql, null, null, System.Data.CommandType.Text, parameters.ToArray());
             return rows.Select(row => ToObject(form, row)).ToArray();
         }
