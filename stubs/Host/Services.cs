@@ -234,7 +234,6 @@ namespace Kingdee.BOS.Contracts
 
         public DynamicObject[] Load(Context ctx, DynamicObjectType type, QueryBuilderParemeter p)
         {
-            var key = FormStore.Form(type).Key;
             var joins = string.Concat(p.ExtJoinTables.Select(j => $" {(j.JoinOption == QueryBuilderParemeter.JoinOption.InnerJoin ? "INNER" : "LEFT")} JOIN ({j.TableName}) {j.TableNameAs} ON {j.TableNameAs}.{j.FieldName} = t.{j.ScourceKey}"));
             var paging = p.Limit > 0 ? $"LIMIT {p.Limit} OFFSET {p.StartRow}" : "";
             return FormStore.Select(ctx, type, joins, p.FilterClauseWihtKey, p.SqlParams, paging);
