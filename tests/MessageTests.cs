@@ -83,6 +83,19 @@ namespace Tests
             Assert.Equal(0, Logs());
         }
 
+        [Fact]
+        public void AsyncSend_FailedSendAnswersMinusOneWithTheError()
+        {
+            var message = Message(7, "1");
+            message.MessageUrl = null;
+
+            var response = _service.AsyncSend(_ctx, message);
+
+            Assert.Equal(-1, response.Errcode);
+            Assert.Contains("MessageUrl", response.Errmsg);
+            Assert.Equal(0, Logs());
+        }
+
         [Theory]
         [InlineData("", "880001", "key", "secret")]
         [InlineData("corp", " ", "key", "secret")]
@@ -159,17 +172,31 @@ namespace Tests
         }
 
         [Fact]
-        public void SendMessage_UnknownAssemblySendsAndLogsNothing()
+        public void SendMessage_UnknownAssemblyAnswersMinusOneAndLogsNothing()
         {
             App(6, "No.Such.Sender, No.Such.Assembly");
-            // The sender map is process-wide: start as if no sender had been registered yet.
-            ServiceFactory._mapServer.Add(typeof(IOtherPlatformMessage), "No.Such.Sender, No.Such.Assembly");
 
             var response = _service.SendMessage(_ctx, Message(6));
 
-            Assert.Equal(0, response.Errcode);
-            Assert.Null(response.Errmsg);
+            Assert.Equal(-1, response.Errcode);
+            Assert.NotEmpty(response.Errmsg);
             Assert.Equal(0, Logs());
+        }
+
+        [Fact]
+        public void SendMessage_EachAppUsesItsOwnSender()
+        {
+            App(6, typeof(TitleSender).FullName + ", " + typeof(TitleSender).Assembly.GetName().Name);
+
+            Assert.Equal("Test", _service.SendMessage(_ctx, Message(5)).Errmsg);
+            Assert.Equal("Sent T", _service.SendMessage(_ctx, Message(6)).Errmsg);
+            Assert.Equal("Test", _service.SendMessage(_ctx, Message(5)).Errmsg);
+        }
+
+        /// <summary>A second app's sender, told apart by its answer.</summary>
+        public class TitleSender : IOtherPlatformMessage
+        {
+            public MobileResponse Send(Context ctx, MobileMessage message) => new MobileResponse { Errmsg = "Sent " + message.Title };
         }
 
         [Fact]

@@ -1,10 +1,12 @@
 using System;
+using System.Linq;
 using Kingdee.BOS;
 using Kingdee.BOS.App;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Mobile.App.Core;
 using Kingdee.BOS.Mobile.Push;
 using Kingdee.BOS.Orm.DataEntity;
+using Newtonsoft.Json.Linq;
 using PushPlatform;
 using Xunit;
 
@@ -27,10 +29,10 @@ namespace Tests
 
         public void Dispose() => _push.Dispose();
 
-        private DynamicObject Register(string name, string secret = null)
+        private DynamicObject Register(string name, string secret = null, string url = null)
         {
             var data = ServiceHelper.GetService<IMetaDataService>().Load(_ctx, "MOB_PushRegister").BusinessInfo.NewObject();
-            data["FPushUrl"] = _push.Url;
+            data["FPushUrl"] = url ?? _push.Url;
             data["FEID"] = _eid;
             data["FEName"] = name;
             data["FContacts"] = "Alice";
@@ -51,7 +53,7 @@ namespace Tests
             _service.Send(_ctx, new[]
             {
                 new PushMessage { Title = "T1", Payload = "P1", UserNames = new[] { "alice", "bob" } },
-                new PushMessage { Title = "T2", UserNames = new[] { "carol" } }
+                new PushMessage { Title = "Say \"hi\"\\\n", UserNames = new[] { "carol" } }
             });
         }
 
@@ -68,16 +70,27 @@ namespace Tests
         }
 
         [Fact]
-        public void Send_DeliversTheFirstMessageToUsersOfTheEnterprise()
+        public void RegisterEnterPrice_PushUrlWithoutTrailingSlash()
+        {
+            var secret = (string)Register("Acme", url: _push.Url.TrimEnd('/'))["FSecret"];
+
+            Assert.Equal("Acme|" + secret + "|1", Client());
+        }
+
+        [Fact]
+        public void Send_DeliversEachMessageToUsersOfTheEnterprise()
         {
             TestHost.Sql(_remote, "INSERT INTO Client (ClientIdentifier, ClientSecret, Name) VALUES (@p0, 'S1', 'Acme')", _eid);
             Config(true, "S1");
 
             Send();
 
-            var msg = Assert.Single(_push.Messages);
-            Assert.Contains("\"title\":\"T1\"", msg);
-            Assert.Contains($"\"receiver\":\"alice@{_eid},bob@{_eid}\"", msg);
+            Assert.Equal(2, _push.Messages.Count);
+            Assert.Contains("\"title\":\"T1\"", _push.Messages.First());
+            Assert.Contains($"\"receiver\":\"alice@{_eid},bob@{_eid}\"", _push.Messages.First());
+            var second = JObject.Parse(_push.Messages.Last());
+            Assert.Equal("Say \"hi\"\\\n", (string)second["title"]);
+            Assert.Equal("carol@" + _eid, (string)second["receiver"]);
         }
 
         [Fact]
@@ -87,7 +100,7 @@ namespace Tests
 
             Send();
 
-            Assert.Contains("\"payload\":\"P1\"", Assert.Single(_push.Messages));
+            Assert.Contains("\"payload\":\"P1\"", _push.Messages.First());
         }
 
         [Theory]

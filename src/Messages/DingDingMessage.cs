@@ -34,8 +34,8 @@ namespace Kingdee.BOS.Mobile.App.Core.Messages
 
         /// <summary>
         /// Argument faults throw, while configuration faults and missing user mappings come back as
-        /// a response with a nonzero Errcode. A failure in the API call or in logging is logged
-        /// only, so the caller then receives Errcode 0 with no message.
+        /// a response with a nonzero Errcode. A failure in the API call or in logging is logged and
+        /// comes back as Errcode -1 with the exception's message.
         /// </summary>
         public MobileResponse AsyncSend(Context ctx, MobileMessage message)
         {
@@ -145,6 +145,8 @@ namespace Kingdee.BOS.Mobile.App.Core.Messages
             catch (Exception ex)
             {
                 LoggerWithContext.Error(ctx, "Mobile", ex.Message, ex);
+                response.Errcode = -1;
+                response.Errmsg = ex.Message;
             }
 
             return response;

@@ -79,8 +79,8 @@ namespace Kingdee.BOS.Mobile.App.Core.OtherOpen
             {
                 //注册服务               
                 IOtherPlatformMessage messageService = GetMessageSerive(ctx, assemblyName);
-                // If the service cannot be obtained, nothing is sent or logged and the empty
-                // response from above is returned unchanged.
+                // If the service cannot be obtained, nothing is sent or logged and the response
+                // carries Errcode -1.
                 if (messageService != null)
                 {
                     // 发送消息
@@ -88,6 +88,11 @@ namespace Kingdee.BOS.Mobile.App.Core.OtherOpen
                     // The log row is written only after Send returns; if Send throws, the catch
                     // fills the response but no log row is saved.
                     WriteLogs(ctx, message, response);
+                }
+                else
+                {
+                    response.Errcode = -1;
+                    response.Errmsg = ResManager.LoadKDString("注册第三方平台消息服务失败。", "00215420030037783", SubSystemType.MOBILE);
                 }
             }
             catch (Exception ex)
@@ -202,12 +207,13 @@ namespace Kingdee.BOS.Mobile.App.Core.OtherOpen
             // The check is outside the lock, so two callers can both miss and each try to register
             // under the lock.
             bool isExisted = Kingdee.BOS.Mobile.Contract.ServiceFactory._mapServer.TryGetRegisteredService<IOtherPlatformMessage>(typeof(IOtherPlatformMessage).AssemblyQualifiedName, out service);
-            if (isExisted)
+            if (isExisted && service.GetType() == Type.GetType(assemblyName, false, true))
             {
                 return service;
             }
 
-            // Only the first call does the registration; later callers get the cached service.
+            // A call whose sender is not the registered one registers it; later callers of the
+            // same sender get the registered service.
             lock (mylock)
             {
                 try

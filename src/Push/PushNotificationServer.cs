@@ -11,6 +11,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using System.Web;
 
 namespace Kingdee.BOS.Mobile.App.Core.Push
 {
@@ -89,8 +90,11 @@ namespace Kingdee.BOS.Mobile.App.Core.Push
                 return;
             }
             var pushSendHandleUrl = _serverUrl + "K3CloudPushServer/Push/Send";
-            var msgJson = GetMsgJson(messages);
-            DoPush(pushSendHandleUrl, token, msgJson);
+            // Each message is posted on its own, as the JSON of that one message.
+            foreach (var message in messages)
+            {
+                DoPush(pushSendHandleUrl, token, GetMsgJson(new[] { message }));
+            }
         }
 
         /// <summary>
@@ -100,18 +104,18 @@ namespace Kingdee.BOS.Mobile.App.Core.Push
         /// <returns></returns>
         private string GetMsgJson(PushMessage[] messages)
         {
-            // With no messages the JSON is an empty string, and DoPush still posts it.
+            // With no messages the JSON is an empty string.
             if (messages == null || messages.Length == 0)
             {
                 return "";
             }
-            // Only the first message is serialised; any further entries in the array are not
-            // included in this request.
+            // Only the first message is serialised; DoSend passes one message at a time. Each value
+            // is escaped as a JSON string.
             var json = "{";
-            json += string.Format("\"payload\":\"{0}\",", messages[0].Payload);
-            json += string.Format("\"title\":\"{0}\",", messages[0].Title);
-            json += string.Format("\"description\":\"{0}\",", messages[0].Description);
-            json += string.Format("\"appid\":\"{0}\",", messages[0].AppId);
+            json += string.Format("\"payload\":\"{0}\",", HttpUtility.JavaScriptStringEncode(messages[0].Payload));
+            json += string.Format("\"title\":\"{0}\",", HttpUtility.JavaScriptStringEncode(messages[0].Title));
+            json += string.Format("\"description\":\"{0}\",", HttpUtility.JavaScriptStringEncode(messages[0].Description));
+            json += string.Format("\"appid\":\"{0}\",", HttpUtility.JavaScriptStringEncode(messages[0].AppId));
 
             string receiver = "";
             string enterPriceId = GetEnterPriceId();
@@ -122,7 +126,7 @@ namespace Kingdee.BOS.Mobile.App.Core.Push
                 // and b with id 123 give "a@123,b@123".
                 receiver = string.Join("@" + enterPriceId + ",", messages[0].UserNames) + "@" + enterPriceId;
             }
-            json += string.Format("\"receiver\":\"{0}\"", receiver) + "}";
+            json += string.Format("\"receiver\":\"{0}\"", HttpUtility.JavaScriptStringEncode(receiver)) + "}";
             return json;
         }
 
@@ -252,9 +256,12 @@ namespace Kingdee.BOS.Mobile.App.Core.Push
         {
             if (dataObject != null && !ObjectUtils.IsNullOrEmptyOrWhiteSpace(dataObject["FPushUrl"]))
             {
-                // Unlike the constructor, this path adds no trailing slash, so the configured URL
-                // must already end in "/".
+                // Like the constructor, this path adds the trailing slash that the URL may lack.
                 _serverUrl = dataObject["FPushUrl"].ToString();
+                if (_serverUrl.LastIndexOf('/') < _serverUrl.Length - 1)
+                {
+                    _serverUrl += "/";
+                }
                 _k3cloudserverUrl = _serverUrl + "K3Cloud/";
             }
             else
@@ -362,8 +369,8 @@ namespace Kingdee.BOS.Mobile.App.Core.Push
                 {
                     AcctID = id,
                     AuthenticateType = Kingdee.BOS.Authentication.AuthenticationType.OP,
-                    Password = "PASSWORD_PLACEHOLDER",
-                    Username = "Administrator",
+                    Password = System.Configuration.ConfigurationManager.AppSettings["MobilePushPassword"],
+                    Username = System.Configuration.ConfigurationManager.AppSettings["MobilePushUserName"],
                     Lcid = 2052,
                     LoginType = Kingdee.BOS.Authentication.LoginType.CTX
                 };

@@ -81,6 +81,7 @@ namespace Kingdee.BOS.Mobile.App.Core.Push
             RNGCryptoServiceProvider random = new RNGCryptoServiceProvider();
             byte[] byteArray = new byte[10];
             random.GetBytes(byteArray);
+            random.Dispose();
             // Ten random bytes become hyphenated hex text, 29 characters long, for example
             // "0A-1B-..." with ten pairs.
             return BitConverter.ToString(byteArray);

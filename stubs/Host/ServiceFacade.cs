@@ -43,10 +43,13 @@ namespace Kingdee.BOS.ServiceFacade.KDServiceClient
 
         public string HostURL { get; set; }
 
+        /// <summary>The server is reached only at a well-formed address: a malformed HostURL throws.</summary>
+        private string Address => new System.Uri(HostURL).AbsoluteUri;
+
         protected Context Session
         {
-            get { return Sessions.TryGetValue(HostURL ?? "", out var ctx) ? ctx : throw new KDBusinessException("Session", "Not logged in to " + HostURL); }
-            set { Sessions[HostURL ?? ""] = value; }
+            get { return Sessions.TryGetValue(Address, out var ctx) ? ctx : throw new KDBusinessException("Session", "Not logged in to " + HostURL); }
+            set { Sessions[Address] = value; }
         }
     }
 

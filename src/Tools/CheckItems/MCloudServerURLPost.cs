@@ -34,6 +34,7 @@ namespace Kingdee.BOS.Mobile.App.Core.Tools.CheckItems
                 {
                     this._result = false;
                 }
+                httpWebResponse.Close();
             }
             catch
             {

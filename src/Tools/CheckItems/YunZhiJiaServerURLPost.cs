@@ -30,6 +30,7 @@ namespace Kingdee.BOS.Mobile.App.Core.Tools.CheckItems
                 {
                     this._result = false;
                 }
+                httpWebResponse.Close();
             }
             catch
             {
