@@ -41,15 +41,15 @@ namespace Kingdee.BOS.Mobile.App.Core
             {
                 return mobileConfig;
             }
-            string text = this.GetValue(dyReg, "FCloudServiceHost");
-            if (!text.IsEmpty())
+            string serviceHost = this.GetValue(dyReg, "FCloudServiceHost");
+            if (!serviceHost.IsEmpty())
             {
-                text = text.Trim();
-                if (text.Length > 0 && !text.EndsWith("/"))
+                serviceHost = serviceHost.Trim();
+                if (serviceHost.Length > 0 && !serviceHost.EndsWith("/"))
                 {
-                    text += "/";
+                    serviceHost += "/";
                 }
-                mobileConfig.ServiceHost = text;
+                mobileConfig.ServiceHost = serviceHost;
             }
             else
             {
@@ -57,23 +57,22 @@ namespace Kingdee.BOS.Mobile.App.Core
                 return mobileConfig;
             }
 
-            string text2 = this.GetValue(dyReg, "FDbId");
-            if (!text2.IsEmpty() && text2 != ctx.DBId)
+            string dbId = this.GetValue(dyReg, "FDbId");
+            if (!dbId.IsEmpty() && dbId != ctx.DBId)
             {
                 mobileConfig.IsBak = true;
                 return mobileConfig;
             }
 
-            string text3 = this.GetValue(dyReg, "FSelSendWXMsg");
-            if (!text3.IsEmpty())
+            string textWX = this.GetValue(dyReg, "FSelSendWXMsg");
+            if (!textWX.IsEmpty())
             {
-                mobileConfig.SendWXMsg = (text3 == "1");
+                mobileConfig.SendWXMsg = (textWX == "1");
             }
             else
             {
-                Kingdee.BOS.Contracts.Messages.IQYWeiXinService service2 = ServiceFactory.GetService<Kingdee.BOS.Contracts.Messages.IQYWeiXinService>(ctx);
-                bool flag = service2.HasDefaultAgent(ctx);
-                mobileConfig.SendWXMsg = flag;
+                Kingdee.BOS.Contracts.Messages.IQYWeiXinService serviceWX = ServiceFactory.GetService<Kingdee.BOS.Contracts.Messages.IQYWeiXinService>(ctx);
+                mobileConfig.SendWXMsg = serviceWX.HasDefaultAgent(ctx);
             }
 
             string textDD = this.GetValue(dyReg, "FSelSendDDMsg");
@@ -83,9 +82,9 @@ namespace Kingdee.BOS.Mobile.App.Core
             }
             else
             {
-                Kingdee.BOS.Mobile.Contract.IDingDingService service3 = Kingdee.BOS.Mobile.Contract.ServiceFactory.GetService<Kingdee.BOS.Mobile.Contract.IDingDingService>(ctx);
-                DynamicObject dynamicObject = service3.GetDingDingAppInfo(ctx, 100);
-                mobileConfig.SendDDMsg = (dynamicObject != null);
+                Kingdee.BOS.Mobile.Contract.IDingDingService serviceDD = Kingdee.BOS.Mobile.Contract.ServiceFactory.GetService<Kingdee.BOS.Mobile.Contract.IDingDingService>(ctx);
+                DynamicObject ddApp = serviceDD.GetDingDingAppInfo(ctx, 100);
+                mobileConfig.SendDDMsg = (ddApp != null);
             }
 
             string sendOO = this.GetValue(dyReg, "FSelSendOOMsg");
@@ -316,8 +315,8 @@ namespace Kingdee.BOS.Mobile.App.Core
         /// <returns></returns>
         public IOperationResult SaveSignInInfo(Context context, SignInInfo signInInfo)
         {
-            IMetaDataService mateservice = ServiceHelper.GetService<IMetaDataService>();
-            BusinessInfo businessInfo = ((FormMetadata)mateservice.Load(context, "MOB_SignInInfo", true)).BusinessInfo;
+            IMetaDataService metaService = ServiceHelper.GetService<IMetaDataService>();
+            BusinessInfo businessInfo = ((FormMetadata)metaService.Load(context, "MOB_SignInInfo", true)).BusinessInfo;
             DynamicObject signInInfoData = new DynamicObject(businessInfo.GetDynamicObjectType());
             signInInfoData["User_Id"] = signInInfo.UserId;
             signInInfoData["Latitude"] = signInInfo.Latitude;
@@ -330,7 +329,7 @@ namespace Kingdee.BOS.Mobile.App.Core
         }
         #endregion
 
-        #region CostF8
+        #region CustF8
         /// <summary>
         /// 获取客户列表单据
         /// </summary>
@@ -606,7 +605,7 @@ namespace Kingdee.BOS.Mobile.App.Core
 
         public DynamicObject[] SearchContactsByDept(Context context, string searchKey, int pageIndex, int limit, int defaultLcid, bool includeSelf, int orgId, int deptId)
         {
-            string fromId = "SEC_User";
+            string formId = "SEC_User";
             //联系人是个视图,里面做了大量的数据整理工作，我们只能对联系人视图外面进行过滤了
             //因为都会处理，不知道输入的是账号，还是真实姓名
             IMetaDataService metaService = ServiceHelper.GetService<IMetaDataService>();
@@ -615,7 +614,7 @@ namespace Kingdee.BOS.Mobile.App.Core
             {
                 return null;
             }
-            FormMetadata meta = metaService.Load(context, fromId, true) as FormMetadata;
+            FormMetadata meta = metaService.Load(context, formId, true) as FormMetadata;
             if (meta == null)
             {
                 return null;
@@ -626,16 +625,16 @@ namespace Kingdee.BOS.Mobile.App.Core
                     new SelectorItemInfo("FName"),
                 };
             List<SqlParam> sqlParams = new List<SqlParam>();
-            QueryBuilderParemeter paramter = new QueryBuilderParemeter
+            QueryBuilderParemeter parameter = new QueryBuilderParemeter
             {
-                FormId = fromId,
+                FormId = formId,
                 SelectItems = selectFields,
                 StartRow = pageIndex * limit,
                 Limit = limit,
                 BusinessInfo = meta.BusinessInfo
             };
-            StringBuilder joinTabeSb = new StringBuilder();
-            joinTabeSb.Append(
+            StringBuilder joinTableSb = new StringBuilder();
+            joinTableSb.Append(
                 " SELECT FUSERID, FTMPROWID FROM(\r\n" +
                 "                    SELECT TSU.FUSERID AS FUSERID\r\n                    , ROW_NUMBER() OVER(PARTITION BY TSU.FUSERID ORDER BY TSU.FUSERID ASC, TBST.FISFIRSTPOST DESC) AS FTMPROWID\r\n" +
                 "                    FROM T_SEC_USER TSU ");
@@ -754,25 +753,25 @@ namespace Kingdee.BOS.Mobile.App.Core
                 filter = StringUtils.JoinFilterString(filter, filterCondition, "AND");
 
             }
-            joinTabeSb.Append(joinTable);
+            joinTableSb.Append(joinTable);
 
-            joinTabeSb.Append(" WHERE " + filter);
-            joinTabeSb.Append(" ) T \r\n                    WHERE T.FTMPROWID = 1 ");
+            joinTableSb.Append(" WHERE " + filter);
+            joinTableSb.Append(" ) T \r\n                    WHERE T.FTMPROWID = 1 ");
             ExtJoinTableDescription joinTableDes = new ExtJoinTableDescription
             {
-                TableName = joinTabeSb.ToString(),
+                TableName = joinTableSb.ToString(),
                 TableNameAs = "EMP",
                 FieldName = "FUSERID",
                 ScourceKey = "FUSERID",
                 JoinOption = jointype
             };
-            paramter.ExtJoinTables.Add(joinTableDes);
+            parameter.ExtJoinTables.Add(joinTableDes);
 
             if (sqlParams.Count > 0)
             {
-                paramter.SqlParams.AddRange(sqlParams);
+                parameter.SqlParams.AddRange(sqlParams);
             }
-            DynamicObject[] selectedObjs = viewService.Load(context, meta.BusinessInfo.GetDynamicObjectType(), paramter);
+            DynamicObject[] selectedObjs = viewService.Load(context, meta.BusinessInfo.GetDynamicObjectType(), parameter);
             return selectedObjs;
         }
 
@@ -795,11 +794,11 @@ namespace Kingdee.BOS.Mobile.App.Core
             {
                 return null;
             }
-            string fromId = "SEC_User";
+            string formId = "SEC_User";
             //联系人是个视图,里面做了大量的数据整理工作，我们只能对联系人视图外面进行过滤了
             IMetaDataService metaService = ServiceHelper.GetService<IMetaDataService>();
             IViewService viewService = ServiceHelper.GetService<IViewService>();
-            FormMetadata meta = metaService.Load(context, fromId, true) as FormMetadata;
+            FormMetadata meta = metaService.Load(context, formId, true) as FormMetadata;
             if (meta == null)
             {
                 return null;
@@ -810,9 +809,9 @@ namespace Kingdee.BOS.Mobile.App.Core
                     new SelectorItemInfo("FName"),
                 };
             List<SqlParam> sqlParams = new List<SqlParam>();
-            QueryBuilderParemeter paramter = new QueryBuilderParemeter
+            QueryBuilderParemeter parameter = new QueryBuilderParemeter
             {
-                FormId = fromId,
+                FormId = formId,
                 SelectItems = selectFields,
                 BusinessInfo = meta.BusinessInfo
             };
@@ -833,22 +832,22 @@ namespace Kingdee.BOS.Mobile.App.Core
                 ScourceKey = "FUSERID",
                 JoinOption = QueryBuilderParemeter.JoinOption.InnerJoin
             };
-            paramter.ExtJoinTables.Add(joinTableDes);
+            parameter.ExtJoinTables.Add(joinTableDes);
 
             SqlParam deptParam = new SqlParam("@FDEPTID", KDDbType.Int32, deptId); // 部门
             sqlParams.Add(deptParam);
 
-            paramter.FilterClauseWihtKey = " FUSERID <> 16394 AND FFORBIDSTATUS = 'A' AND FUSERTYPE = '1' ";
+            parameter.FilterClauseWihtKey = " FUSERID <> 16394 AND FFORBIDSTATUS = 'A' AND FUSERTYPE = '1' ";
             if (!includeSelf)
             {
-                paramter.FilterClauseWihtKey = StringUtils.JoinFilterString(paramter.FilterClauseWihtKey, " FUSERID <> @FUSERID ", "AND");
+                parameter.FilterClauseWihtKey = StringUtils.JoinFilterString(parameter.FilterClauseWihtKey, " FUSERID <> @FUSERID ", "AND");
                 long userId = context.UserId;
                 SqlParam userParam = new SqlParam("@FUSERID", KDDbType.Int64, userId); // 排除本人
                 sqlParams.Add(userParam);
             }
 
-            paramter.SqlParams.AddRange(sqlParams);
-            DynamicObject[] selectedObjs = viewService.Load(context, meta.BusinessInfo.GetDynamicObjectType(), paramter);
+            parameter.SqlParams.AddRange(sqlParams);
+            DynamicObject[] selectedObjs = viewService.Load(context, meta.BusinessInfo.GetDynamicObjectType(), parameter);
             return selectedObjs;
         }
 
