@@ -26,11 +26,11 @@ namespace Kingdee.BOS.Mobile.App.Core.Messages
 
                 // The same parameter is parsed twice, so a valid value such as "30" replaces both
                 // defaults at once.
-                int day3 = -1;
-                int.TryParse(schedule.Parameters, out day3);
-                day3 = day3 > 0 ? day3 : 90;
+                int wfDay = -1;
+                int.TryParse(schedule.Parameters, out wfDay);
+                wfDay = wfDay > 0 ? wfDay : 90;
 
-                ClearWFMessageLog(ctx, day3);
+                ClearWFMessageLog(ctx, wfDay);
                 ClearWXMessageLog(ctx, day);
                 ClearDDMessageLog(ctx, day);
                 ClearOOMessageLog(ctx, day);
@@ -49,8 +49,8 @@ namespace Kingdee.BOS.Mobile.App.Core.Messages
             // calendar days ago is deleted, whatever its time of day.
             var sql = @"delete T_MOB_WFMessageLogs where DATEDIFF(dd,FCREATEDATE,GETDATE()) >= @day ";
 
-            var mysql = new SqlParam("@day", KDDbType.Int32, day);
-            var eff = DBUtils.Execute(ctx, sql, mysql);
+            var param = new SqlParam("@day", KDDbType.Int32, day);
+            var eff = DBUtils.Execute(ctx, sql, param);
             LoggerWithContext.Info(ctx, "MobileBOS", "ClearWFMessageLog End:" + eff);
         }
 
@@ -63,8 +63,8 @@ namespace Kingdee.BOS.Mobile.App.Core.Messages
         {
             var sql = @"delete T_MOB_WXMessageLogs where DATEDIFF(dd,FCREATEDATE,GETDATE()) >= @day ";
             
-            var mysql = new SqlParam("@day", KDDbType.Int32, day);
-            var eff =  DBUtils.Execute(ctx, sql, mysql);
+            var param = new SqlParam("@day", KDDbType.Int32, day);
+            var eff =  DBUtils.Execute(ctx, sql, param);
             LoggerWithContext.Info(ctx, "MobileBOS", "ClearWXMessageLog End:" + eff);
         }
 
@@ -78,8 +78,8 @@ namespace Kingdee.BOS.Mobile.App.Core.Messages
 
             var sql = @"delete T_MOB_DDMessageLogs where DATEDIFF(dd,FCREATEDATE,GETDATE()) >= @day ";
             
-            var mysql = new SqlParam("@day", KDDbType.Int32, day);
-            var eff =  DBUtils.Execute(ctx, sql, mysql);
+            var param = new SqlParam("@day", KDDbType.Int32, day);
+            var eff =  DBUtils.Execute(ctx, sql, param);
             LoggerWithContext.Info(ctx, "MobileBOS", "ClearDDMessageLog End:" + eff);
         }
 
@@ -92,8 +92,8 @@ namespace Kingdee.BOS.Mobile.App.Core.Messages
         {
             var sql = @"delete T_MOB_OOMessageLogs where DATEDIFF(dd,FCREATEDATE,GETDATE()) >= @day ";
             
-            var mysql = new SqlParam("@day", KDDbType.Int32, day);
-            var eff =  DBUtils.Execute(ctx, sql, mysql);
+            var param = new SqlParam("@day", KDDbType.Int32, day);
+            var eff =  DBUtils.Execute(ctx, sql, param);
             LoggerWithContext.Info(ctx, "MobileBOS", "ClearOOMessageLog End:" + eff);
         }
     }

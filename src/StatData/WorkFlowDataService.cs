@@ -33,8 +33,8 @@ namespace Kingdee.BOS.Mobile.App.Core.StatData
             result.PCAvgCost = GetPCAvgCostTime(_starttime, _endtime);
 
             // 计算客户端处理效率
-            Dictionary<int, int> dict = GetClient_HandleTime(_starttime, _endtime);
-            // Client type 8 is mobile, as the note in GetClient_HandleTime says; MobHandleTime is
+            Dictionary<int, int> dict = GetClientHandleTime(_starttime, _endtime);
+            // Client type 8 is mobile, as the note in GetClientHandleTime says; MobHandleTime is
             // 0 if no such rows exist.
             result.MobHandleTime = dict.Where(t => t.Key == 8).Sum(o => o.Value);
             result.AllHandleTime = dict.Sum(o => o.Value);
@@ -48,15 +48,13 @@ namespace Kingdee.BOS.Mobile.App.Core.StatData
             // to return a decimal; no rows give a null, and the 0 passed in is the default
             // returned then.
             string sqlString = @"select ROUND(avg(ABS(DATEDIFF(mi,t.fcreatetime,t.fcompletetime))),0) * 1.00  as FAvgCostTime  from v_wf_procinstmg t where fstatus = '1' and fcreatetime >= @FSTARTTIME and fcreatetime < @FENDTIME ";
-            double count = DBUtils.ExecuteScalar<double>(this.Context, sqlString, 0, new SqlParam("@FSTARTTIME", KDDbType.DateTime, starttime), new SqlParam("@FENDTIME", KDDbType.DateTime, endtime));
-            return count;
+            return DBUtils.ExecuteScalar<double>(this.Context, sqlString, 0, new SqlParam("@FSTARTTIME", KDDbType.DateTime, starttime), new SqlParam("@FENDTIME", KDDbType.DateTime, endtime));
         }
 
         private double GetAssignAvgCostTime(DateTime starttime, DateTime endtime)
         {
             string sqlString = @"select ROUND(avg(ABS(DATEDIFF(mi,t.fcreatetime,t.fcompletedtime))),0) * 1.00  as FAvgCostTime  from v_wf_assignmg t where fstatus = '1' and fcreatetime >= @FSTARTTIME and fcreatetime < @FENDTIME ";
-            double count = DBUtils.ExecuteScalar<double>(this.Context, sqlString, 0, new SqlParam("@FSTARTTIME", KDDbType.DateTime, starttime), new SqlParam("@FENDTIME", KDDbType.DateTime, endtime));
-            return count;
+            return DBUtils.ExecuteScalar<double>(this.Context, sqlString, 0, new SqlParam("@FSTARTTIME", KDDbType.DateTime, starttime), new SqlParam("@FENDTIME", KDDbType.DateTime, endtime));
         }
 
         private double GetMobAvgCostTime(DateTime starttime, DateTime endtime)
@@ -64,19 +62,17 @@ namespace Kingdee.BOS.Mobile.App.Core.StatData
             // Unlike the plain assign average, the join counts an assignment once per matching
             // approval item.
             string sqlString = @"select ROUND(avg(ABS(DATEDIFF(mi,t.fcreatetime,t.fcompletedtime))),0) * 1.00  as FAvgCostTime  from v_wf_assignmg t inner join v_wf_approvalassignmg a on t.fassignId = a.fassignId  inner join v_wf_approvalitemmg i on i.FAPPROVALASSIGNID = a.FAPPROVALASSIGNID  where t.fstatus = '1' and i.FClientType = 8 and fcreatetime >= @FSTARTTIME and fcreatetime < @FENDTIME ";
-            double count = DBUtils.ExecuteScalar<double>(this.Context, sqlString, 0, new SqlParam("@FSTARTTIME", KDDbType.DateTime, starttime), new SqlParam("@FENDTIME", KDDbType.DateTime, endtime));
-            return count;
+            return DBUtils.ExecuteScalar<double>(this.Context, sqlString, 0, new SqlParam("@FSTARTTIME", KDDbType.DateTime, starttime), new SqlParam("@FENDTIME", KDDbType.DateTime, endtime));
         }
 
         private double GetPCAvgCostTime(DateTime starttime, DateTime endtime)
         {
             // Same as the mobile query, but for every client type other than 8.
             string sqlString = @"select ROUND(avg(ABS(DATEDIFF(mi,t.fcreatetime,t.fcompletedtime))),0) * 1.00  as FAvgCostTime  from v_wf_assignmg t inner join v_wf_approvalassignmg a on t.fassignId = a.fassignId  inner join v_wf_approvalitemmg i on i.FAPPROVALASSIGNID = a.FAPPROVALASSIGNID  where t.fstatus = '1' and i.FClientType <> 8 and fcreatetime >= @FSTARTTIME and fcreatetime < @FENDTIME ";
-            double count = DBUtils.ExecuteScalar<double>(this.Context, sqlString, 0, new SqlParam("@FSTARTTIME", KDDbType.DateTime, starttime), new SqlParam("@FENDTIME", KDDbType.DateTime, endtime));
-            return count;
+            return DBUtils.ExecuteScalar<double>(this.Context, sqlString, 0, new SqlParam("@FSTARTTIME", KDDbType.DateTime, starttime), new SqlParam("@FENDTIME", KDDbType.DateTime, endtime));
         }
 
-        private Dictionary<int, int> GetClient_HandleTime(DateTime starttime, DateTime endtime)
+        private Dictionary<int, int> GetClientHandleTime(DateTime starttime, DateTime endtime)
         {
             // 8 移动
             Dictionary<int, int> dict = new Dictionary<int, int>();
@@ -113,8 +109,7 @@ namespace Kingdee.BOS.Mobile.App.Core.StatData
             // The count is placed straight into the SQL text. Averages here skip ABS, so negative
             // spans lower the average.
             string sqlString = @"select top " + count + " l.fdisplayname, ROUND(avg(DATEDIFF(mi,t.fcreatetime,t.fcompletetime)),0) * 1.00  as FAvgCostTime, Count(1) FCount  from v_wf_procinstmg t  left join t_wf_procdef_l l on t.fprocdefid = l.fprocdefid  where t.fstatus = '1' and fcreatetime >= @FSTARTTIME and fcreatetime < @FENDTIME  group by l.fdisplayname order by avg(DATEDIFF(mi,t.fcreatetime,t.fcompletetime)) desc ";
-            DynamicObjectCollection o = DBUtils.ExecuteDynamicObject(this.Context, sqlString, null, null, CommandType.Text, new SqlParam("@FSTARTTIME", KDDbType.DateTime, starttime), new SqlParam("@FENDTIME", KDDbType.DateTime, endtime));
-            return o;
+            return DBUtils.ExecuteDynamicObject(this.Context, sqlString, null, null, CommandType.Text, new SqlParam("@FSTARTTIME", KDDbType.DateTime, starttime), new SqlParam("@FENDTIME", KDDbType.DateTime, endtime));
         }
 
         public DynamicObjectCollection GetMaxCostUsers(StatTimeType timeType, StatClientType clientType, int count)
@@ -126,16 +121,16 @@ namespace Kingdee.BOS.Mobile.App.Core.StatData
 
         private DynamicObjectCollection GetMaxCostUsers(DateTime starttime, DateTime endtime, StatClientType clientType, int count)
         {
-            string sqlString1 = "";
+            string clientFilter = "";
             // Any client type other than Mobile or PC adds no filter and ranks all clients
             // together.
             switch (clientType)
             {
                 case StatClientType.Mobile:
-                    sqlString1 = " and i.FClientType = 8 ";
+                    clientFilter = " and i.FClientType = 8 ";
                     break;
                 case StatClientType.PC:
-                    sqlString1 = " and i.FClientType <> 8 ";
+                    clientFilter = " and i.FClientType <> 8 ";
                     break;
                 default:
                     break;
@@ -143,7 +138,7 @@ namespace Kingdee.BOS.Mobile.App.Core.StatData
 
             // Ranks users by the average time from assignment creation to completion; users are
             // grouped by name, so two users with the same name are merged.
-            string sqlString = @"select top " + count + @" u.fname, ROUND(avg(DATEDIFF(mi,t.fcreatetime,t.fcompletedtime)),0) * 1.00  as FAvgCostTime, Count(1) FCount  from v_wf_assignmg t inner join v_wf_approvalassignmg a on t.fassignId = a.fassignId  inner join v_wf_approvalitemmg i on i.fapprovalassignid = a.fapprovalassignid  inner join t_sec_user u on i.FRECEIVERID = u.fuserid  where t.fstatus = '1' and fcreatetime >= @FSTARTTIME and fcreatetime < @FENDTIME " + sqlString1 + " group by u.fname order by avg(DATEDIFF(mi,t.fcreatetime,t.fcompletedtime)) desc ";
+            string sqlString = @"select top " + count + @" u.fname, ROUND(avg(DATEDIFF(mi,t.fcreatetime,t.fcompletedtime)),0) * 1.00  as FAvgCostTime, Count(1) FCount  from v_wf_assignmg t inner join v_wf_approvalassignmg a on t.fassignId = a.fassignId  inner join v_wf_approvalitemmg i on i.fapprovalassignid = a.fapprovalassignid  inner join t_sec_user u on i.FRECEIVERID = u.fuserid  where t.fstatus = '1' and fcreatetime >= @FSTARTTIME and fcreatetime < @FENDTIME " + clientFilter + " group by u.fname order by avg(DATEDIFF(mi,t.fcreatetime,t.fcompletedtime)) desc ";
             var result = DBUtils.ExecuteDynamicObject(this.Context, sqlString, null, null, CommandType.Text, new SqlParam("@FSTARTTIME", KDDbType.DateTime, starttime), new SqlParam("@FENDTIME", KDDbType.DateTime, endtime));
             return result;
         }
