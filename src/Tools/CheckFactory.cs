@@ -25,11 +25,11 @@ namespace Kingdee.BOS.Mobile.App.Core.Tools
             {
                 throw new ApplicationException(ResManager.LoadKDString("检测对象的解析类不正确，不是继承自AbstractCheckObject", "0021177000003024", SubSystemType.MOB));
             }
-            AbstractCheckObject ota = obj as AbstractCheckObject;
+            AbstractCheckObject abstractCheckObject = obj as AbstractCheckObject;
             // Setting the check object also builds the item list, so a missing FCheckItems fails
             // here.
-            ota.SetCheckObject(checkObject);
-            return ota;
+            abstractCheckObject.SetCheckObject(checkObject);
+            return abstractCheckObject;
         }
     }
 }

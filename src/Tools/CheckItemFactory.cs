@@ -26,10 +26,10 @@ namespace Kingdee.BOS.Mobile.App.Core.Tools
             {
                 throw new ApplicationException(ResManager.LoadKDString("检测项的解析类不正确，不是继承自AbstractCheckItem", "0021177000003025", SubSystemType.MOB));
             }
-            AbstractCheckItem ota = obj as AbstractCheckItem;
+            AbstractCheckItem abstractCheckItem = obj as AbstractCheckItem;
             // ItemObject is set so DoCheck can reach the item row and its parent entry.
-            ota.ItemObject = checkItem;
-            return ota;
+            abstractCheckItem.ItemObject = checkItem;
+            return abstractCheckItem;
         }
     }
 }

@@ -17,7 +17,7 @@ namespace Kingdee.BOS.Mobile.App.Core.Tools.CheckItems
         protected override void DoCheck()
         {
             base.DoCheck();
-            var xunTongConfig = (Parent as AbstractCheckObject).GetRunningVariable("XunTongConfig");
+            var xunTongConfig = Parent.GetRunningVariable("XunTongConfig");
             if (xunTongConfig != null && xunTongConfig["FCloudServiceHost"] != null && xunTongConfig["FCloudServiceHost"].ToString().Length > 8)
             {
                 var str = xunTongConfig["FCloudServiceHost"].ToString();

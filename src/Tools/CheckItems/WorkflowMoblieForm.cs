@@ -15,8 +15,8 @@ namespace Kingdee.BOS.Mobile.App.Core.Tools.CheckItems
         {
             base.DoCheck();
             var entryObj = ItemObject.Parent as DynamicObject;
-            var FObjectType_Id_Value = entryObj["FObjectType_Id"].ToString();
-            var param = new SqlParam("@FBILLTYPE", KDDbType.String, FObjectType_Id_Value);
+            var objectTypeId = entryObj["FObjectType_Id"].ToString();
+            var param = new SqlParam("@FBILLTYPE", KDDbType.String, objectTypeId);
             // Passes when at least one mobile form is configured for this bill type, whether or
             // not it is enabled.
             var r = DBUtils.ExecuteScalar<int>(_context, this.sql, 0, param);

@@ -17,8 +17,8 @@ namespace Kingdee.BOS.Mobile.App.Core.Tools.CheckItems
             // The parent entry holds the form type id. A null parent, or a null FObjectType_Id,
             // throws.
             var entryObj = ItemObject.Parent as DynamicObject;
-            var FObjectType_Id_Value = entryObj["FObjectType_Id"].ToString();
-            var param = new SqlParam("@FBILLTYPE", KDDbType.String, FObjectType_Id_Value);
+            var objectTypeId = entryObj["FObjectType_Id"].ToString();
+            var param = new SqlParam("@FBILLTYPE", KDDbType.String, objectTypeId);
             // A missing row yields "-1", so only a stored FISUSEMOBILE of "1" passes.
             var r = DBUtils.ExecuteScalar<string>(_context, this.sql, "-1", param);
             if (r != "1")

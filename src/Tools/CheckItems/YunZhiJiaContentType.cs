@@ -14,7 +14,7 @@ namespace Kingdee.BOS.Mobile.App.Core.Tools.CheckItems
         protected override void DoCheck()
         {
             base.DoCheck();
-            var xunTongConfig = (Parent as AbstractCheckObject).GetRunningVariable("XunTongConfig");
+            var xunTongConfig = Parent.GetRunningVariable("XunTongConfig");
             // Only an exact "application/json" (any case) passes; a value with a charset suffix
             // fails.
             if (xunTongConfig != null && xunTongConfig["FConnectContentType"] != null && StringUtils.EqualsIgnoreCase(xunTongConfig["FConnectContentType"].ToString(), "application/json"))

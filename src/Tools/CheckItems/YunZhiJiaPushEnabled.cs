@@ -13,9 +13,9 @@ namespace Kingdee.BOS.Mobile.App.Core.Tools.CheckItems
         protected override void DoCheck()
         {
             base.DoCheck();
-            // Reads the config the parent stored for this run; FEnabled must be true. A Parent
-            // that is not an AbstractCheckObject throws.
-            var xunTongConfig = (Parent as AbstractCheckObject).GetRunningVariable("XunTongConfig");
+            // Reads the config the parent stored for this run; FEnabled must be true. An item
+            // without a Parent throws.
+            var xunTongConfig = Parent.GetRunningVariable("XunTongConfig");
             if (xunTongConfig != null && xunTongConfig["FEnabled"] != null && (bool)xunTongConfig["FEnabled"])
             {
                 this._result = true;

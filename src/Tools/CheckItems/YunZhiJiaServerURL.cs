@@ -1,4 +1,3 @@
-using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Util;
 
 namespace Kingdee.BOS.Mobile.App.Core.Tools.CheckItems
@@ -12,7 +11,7 @@ namespace Kingdee.BOS.Mobile.App.Core.Tools.CheckItems
         {
             base.DoCheck();
             // Reads the settings the parent check object stored before running its items.
-            var xunTongConfig = this.Parent.GetRunningVariable("XunTongConfig") as DynamicObject;
+            var xunTongConfig = this.Parent.GetRunningVariable("XunTongConfig");
             // A missing config, missing address or any other address fails; the comparison ignores
             // case only.
             if (xunTongConfig != null && xunTongConfig["FConnectServerURL"] != null
