@@ -17,8 +17,8 @@ namespace Kingdee.BOS.Mobile.App.Core
         public void Send(Context ctx, Kingdee.BOS.Mobile.Push.PushMessage[] messages) {
             // Creates a new push server for the given context on each call; nothing is cached
             // between sends.
-            var phsh = new Kingdee.BOS.Mobile.App.Core.Push.PushNotificationServer(ctx);
-            phsh.Send(messages);
+            var pushServer = new Kingdee.BOS.Mobile.App.Core.Push.PushNotificationServer(ctx);
+            pushServer.Send(messages);
         }
 
         /// <summary>
@@ -26,8 +26,8 @@ namespace Kingdee.BOS.Mobile.App.Core
         /// ctx.
         /// </summary>
         public void RegisterEnterPrice(Context ctx, DynamicObject dataObject) {
-            var phsh = new Kingdee.BOS.Mobile.App.Core.Push.PushNotificationServer(ctx);
-            phsh.RegisterEnterPrice(dataObject);
+            var pushServer = new Kingdee.BOS.Mobile.App.Core.Push.PushNotificationServer(ctx);
+            pushServer.RegisterEnterPrice(dataObject);
         }
     }
 }

@@ -101,24 +101,24 @@ namespace Kingdee.BOS.Mobile.App.Core.MainConsole
 
             // Keys are object ID followed by the trimmed InvName, matching the FormId +
             // PermissionItemId pair built in the filter below.
-            var hsFiler = new HashSet<string>();
+            var hsFilter = new HashSet<string>();
             foreach (var row in allowOpList)
             {
-                hsFiler.Add($"{row.Id}{row.InvName.Trim()}");
+                hsFilter.Add($"{row.Id}{row.InvName.Trim()}");
             }
 
-            if (hsFiler.Count > 0) {
+            if (hsFilter.Count > 0) {
                 // Once any permission is allowed, entries whose FormId + PermissionItemId
                 // concatenate to "**" also pass; with no allowed permissions this key is never
                 // added.
-                hsFiler.Add("**");
+                hsFilter.Add("**");
             }
 
             // Entries with no PermissionItemId always pass, even when the user has no allowed
             // permissions.
             return comFuncList
                 .Where(w => string.IsNullOrWhiteSpace(w.PermissionItemId) ||
-                    hsFiler.Contains($"{w.FormId}{w.PermissionItemId}")
+                    hsFilter.Contains($"{w.FormId}{w.PermissionItemId}")
                 )
                 .ToList();
         }

@@ -78,7 +78,7 @@ namespace Kingdee.BOS.Mobile.App.Core.OtherOpen
             try
             {
                 //注册服务               
-                IOtherPlatformMessage messageService = GetMessageSerive(ctx, assemblyName);
+                IOtherPlatformMessage messageService = GetMessageService(ctx, assemblyName);
                 // If the service cannot be obtained, nothing is sent or logged and the response
                 // carries Errcode -1.
                 if (messageService != null)
@@ -201,7 +201,7 @@ namespace Kingdee.BOS.Mobile.App.Core.OtherOpen
         /// 获取第三方消息推送服务
         /// </summary>
         /// <returns></returns>
-        private IOtherPlatformMessage GetMessageSerive(Context ctx, string assemblyName)
+        private IOtherPlatformMessage GetMessageService(Context ctx, string assemblyName)
         {
             IOtherPlatformMessage service;
             // The check is outside the lock, so two callers can both miss and each try to register
@@ -242,7 +242,7 @@ namespace Kingdee.BOS.Mobile.App.Core.OtherOpen
 
             DynamicObject dataObject = new DynamicObject(info.GetDynamicObjectType());
             // Field 0 is the primary key, filled with a new GUID string per log row.
-            dataObject[0] = Guid.NewGuid().ToString(); ;
+            dataObject[0] = Guid.NewGuid().ToString();
             dataObject["FTitle"] = message.Title;
             dataObject["FSourceType"] = message.SourceType;
             dataObject["FSourceId"] = message.SourceId;
