@@ -29,7 +29,7 @@ namespace Kingdee.BOS.Mobile.App.Core
             DynamicObject activeRow = null;
             if (activity.Id != 0) {
                 IViewService viewService = Kingdee.BOS.App.ServiceHelper.GetService<IViewService>();
-                activeRow = viewService.LoadSingle(ctx, (object)(activity.Id), info.GetDynamicObjectType());
+                activeRow = viewService.LoadSingle(ctx, activity.Id, info.GetDynamicObjectType());
             } else {
                 activeRow = new DynamicObject(info.GetDynamicObjectType());
             }
